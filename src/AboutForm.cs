@@ -149,9 +149,9 @@ internal sealed class AboutForm : Form
         blog.Click += (_, _) => OpenBlog();
         actions.Controls.Add(left);
         actions.Controls.Add(blog);
-        // The button is brought to the front so it claims its right-side strip before the fill
-        // label is laid out and is not covered by it.
-        blog.BringToFront();
+        // The button is sent to the back of the z-order, which docks first, so it claims its
+        // right-side strip before the fill label is laid out and is not covered by it.
+        blog.SendToBack();
 
         // The actions panel is added first so that, with top docking, it sits below the author and
         // the description.
@@ -184,11 +184,11 @@ internal sealed class AboutForm : Form
         close.Width = 92;
         close.Click += (_, _) => Close();
 
-        // The close button is added first and so docks last, ending up to the left of the copy
-        // button; the fill label is added last and takes the space left over.
+        // The fill label is added first and so docks last, taking the space left over; the close
+        // button is added before the copy button and so ends up to its left.
+        footer.Controls.Add(copy);
         footer.Controls.Add(close);
         footer.Controls.Add(copyInfo);
-        footer.Controls.Add(copy);
         return footer;
     }
 

@@ -143,7 +143,7 @@ internal static class WindowsDataProtector {
         var input = CreateBlob(Convert.FromBase64String(protectedText));
         var output = new DataBlob();
         try {
-            if (!CryptUnprotectData(ref input, nint.Zero, nint.Zero, nint.Zero, nint.Zero, CryptProtectUiForbidden, out output))
+            if (!CryptUnprotectData(ref input, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, CryptProtectUiForbidden, out output))
                 throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
             return System.Text.Encoding.UTF8.GetString(ReadBlob(output));
         } finally {

@@ -327,11 +327,11 @@ internal sealed class ExecutionHistoryForm : Form
         close.Width = 92;
         close.DialogResult = DialogResult.Cancel;
 
-        // Right-docked buttons stack from the edge inward in the order they are added. Use command
+        // Right-docked buttons stack from the edge inward in reverse order of adding. Use command
         // ends up rightmost, then New tab, then Close.
-        footer.Controls.Add(useCommand);
-        footer.Controls.Add(newTab);
         footer.Controls.Add(close);
+        footer.Controls.Add(newTab);
+        footer.Controls.Add(useCommand);
         footer.Controls.Add(left);
         // Enter runs Use command, and Escape or the Close button ends the dialog with Cancel. Both
         // leave SelectedCommand empty unless an entry was accepted.

@@ -20,8 +20,8 @@ internal static partial class CommandTemplateResolver
     /// default after "|" that cannot contain "}". For example "{{HOST|localhost}}" gives token HOST
     /// and default "localhost".
     /// </summary>
-    [GeneratedRegex(@"\{\{(?<token>[A-Z0-9_]+)(?:\|(?<default>[^}]*))?\}\}", RegexOptions.Compiled)]
-    private static partial Regex ParameterRegex();
+    private static readonly Regex ParameterPattern = new(@"\{\{(?<token>[A-Z0-9_]+)(?:\|(?<default>[^}]*))?\}\}", RegexOptions.Compiled);
+    private static Regex ParameterRegex() => ParameterPattern;
 
     public static bool HasParameters(string command)
     {
@@ -35,7 +35,7 @@ internal static partial class CommandTemplateResolver
     /// </summary>
     public static IReadOnlyList<CommandParameter> GetParameters(string command)
     {
-        return ParameterRegex().Matches(command)
+        return ParameterRegex().Matches(command).Cast<Match>()
             .Select(match => new CommandParameter(
                 match.Groups["token"].Value,
                 match.Groups["default"].Success ? match.Groups["default"].Value : string.Empty))

@@ -385,7 +385,7 @@ internal sealed partial class TerminalWorkspaceTabs : UserControl
 
         var center = bounds.Left + bounds.Width / 2;
         var middle = bounds.Top + bounds.Height / 2;
-        var direction = pointsLeft ? -1 : 1;
+        var direction = pointsLeft ? 1 : -1;
         graphics.DrawLine(pen, center + 3 * direction, middle - 5, center - 2 * direction, middle);
         graphics.DrawLine(pen, center - 2 * direction, middle, center + 3 * direction, middle + 5);
     }

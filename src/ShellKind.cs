@@ -1,0 +1,7 @@
+namespace ModernCmd;
+
+internal enum ShellKind
+{
+    Cmd,
+    PowerShell
+}
