@@ -1,0 +1,133 @@
+namespace ModernCmd.Tests;
+
+public sealed class TerminalTests : IDisposable
+{
+    private readonly MainForm _form;
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "moderncmd-cd-" + Guid.NewGuid().ToString("N"));
+
+    public TerminalTests()
+    {
+        TestEnvironment.ResetStorage();
+        SettingsStore.Save(new AppSettings { MaxCommandHistory = 10 });
+        Directory.CreateDirectory(Path.Combine(_folder, "child"));
+        _form = new MainForm();
+        _form.Show();
+    }
+
+    public void Dispose()
+    {
+        _form.Close();
+        _form.Dispose();
+        Directory.Delete(_folder, true);
+    }
+
+    internal static void Pump(Func<bool> done, int seconds = 60)
+    {
+        var deadline = DateTime.Now.AddSeconds(seconds);
+        while (!done())
+        {
+            Assert.True(DateTime.Now < deadline, "timed out");
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+    }
+
+    private TerminalTabContext Run(Panel page, string command, bool wait = true)
+    {
+        var context = (TerminalTabContext)page.Tag!;
+        context.Input.Text = command;
+        _form.ExecuteInput(page);
+        if (wait)
+        {
+            Pump(() => context.ActiveCommandId is null);
+            Application.DoEvents();
+        }
+        return context;
+    }
+
+    [Fact]
+    public void A_cmd_command_runs_with_output_exit_code_and_saved_history()
+    {
+        var page = _form.Tabs.SelectedTab!;
+        var context = Run(page, "echo hello from cmd && exit 3");
+
+        Assert.Contains("hello from cmd", context.Output.Text);
+        Assert.Contains("Código de salida 3", context.Output.Text);
+        var item = Assert.Single(ExecutionHistoryStore.Load());
+        Assert.Equal(("echo hello from cmd && exit 3", "cmd", "completed", 3, "CMD 1"), (item.Command, item.Shell, item.Status, item.ExitCode, item.TabName));
+        Assert.Equal(context.CurrentDirectory, item.Directory);
+    }
+
+    [Fact]
+    public void A_powershell_command_runs_through_pwsh()
+    {
+        var page = _form.AddTerminalTab(ShellKind.PowerShell);
+        var context = Run(page, "Write-Output \"sum=$(20 + 22)\"; Write-Error 'bad thing'");
+
+        Assert.Contains("sum=42", context.Output.Text);
+        Assert.Contains("bad thing", context.Output.Text);
+        Assert.DoesNotContain("\u001b[", context.Output.Text);
+        var item = Assert.Single(_form.ExecutionHistory);
+        Assert.Equal(("powershell", "completed"), (item.Shell, item.Status));
+    }
+
+    [Fact]
+    public void Folder_commands_move_only_to_existing_folders()
+    {
+        var cmd = _form.Tabs.SelectedTab!;
+        var context = Run(cmd, "cd /d \"" + _folder + "\"");
+        Assert.Equal(_folder, context.CurrentDirectory);
+        Run(cmd, "chdir child");
+        Assert.Equal(Path.Combine(_folder, "child"), context.CurrentDirectory);
+        Assert.EndsWith(Path.Combine(_folder, "child") + ">", context.Prompt.Text);
+        Run(cmd, "cd missing");
+        Assert.Equal(Path.Combine(_folder, "child"), context.CurrentDirectory);
+        Assert.Contains("missing", context.Output.Text);
+
+        var ps = _form.AddTerminalTab(ShellKind.PowerShell);
+        var psContext = Run(ps, "Set-Location " + _folder);
+        Run(ps, "cd ./child");
+        Assert.Equal(Path.Combine(_folder, "child"), psContext.CurrentDirectory);
+        Run(ps, "cd");
+        Assert.EndsWith(Path.Combine(_folder, "child") + Environment.NewLine, psContext.Output.Text);
+        Run(ps, "clear");
+        Assert.Equal(string.Empty, psContext.Output.Text);
+        Assert.Empty(_form.ExecutionHistory);
+    }
+
+    [Fact]
+    public void Stop_ends_a_running_command_as_stopped()
+    {
+        var page = _form.Tabs.SelectedTab!;
+        var context = Run(page, "sleep 30", wait: false);
+        Assert.NotNull(context.ActiveCommandId);
+        Assert.True(context.StopButton.Enabled);
+
+        var started = DateTime.Now;
+        _form.StopRun(page);
+
+        Assert.Null(context.ActiveCommandId);
+        Assert.True(DateTime.Now - started < TimeSpan.FromSeconds(5));
+        Assert.Equal("stopped", Assert.Single(ExecutionHistoryStore.Load()).Status);
+    }
+
+    [Fact]
+    public void Command_history_is_trimmed_and_recalled_newest_first()
+    {
+        var page = _form.Tabs.SelectedTab!;
+        for (int i = 1; i <= 12; i++)
+        {
+            Run(page, "cd   " + i);
+        }
+
+        Assert.Equal(Enumerable.Range(3, 10).Select(i => "cd   " + i), HistoryStore.LoadCommands());
+        var context = (TerminalTabContext)page.Tag!;
+        _form.HandleInputKey(page, new KeyEventArgs(Keys.Up));
+        _form.HandleInputKey(page, new KeyEventArgs(Keys.Up));
+        Assert.Equal("cd   11", context.Input.Text);
+        _form.HandleInputKey(page, new KeyEventArgs(Keys.Down));
+        Assert.Equal("cd   12", context.Input.Text);
+        _form.HandleInputKey(page, new KeyEventArgs(Keys.Down));
+        Assert.Equal(string.Empty, context.Input.Text);
+    }
+}
