@@ -21,17 +21,6 @@ public sealed class TerminalTests : IDisposable
         Directory.Delete(_folder, true);
     }
 
-    internal static void Pump(Func<bool> done, int seconds = 60)
-    {
-        var deadline = DateTime.Now.AddSeconds(seconds);
-        while (!done())
-        {
-            Assert.True(DateTime.Now < deadline, "timed out");
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-    }
-
     private TerminalTabContext Run(Panel page, string command, bool wait = true)
     {
         var context = (TerminalTabContext)page.Tag!;
@@ -39,7 +28,7 @@ public sealed class TerminalTests : IDisposable
         _form.ExecuteInput(page);
         if (wait)
         {
-            Pump(() => context.ActiveCommandId is null);
+            UiDriver.Pump(() => context.ActiveCommandId is null);
             Application.DoEvents();
         }
         return context;
