@@ -62,4 +62,25 @@ internal static class UiDriver
 
     public static IEnumerable<Control> Descendants(Control root) =>
         root.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
+
+    /// <summary>
+    /// As under Application.Run, the window's awaits resume on its own message loop until the
+    /// result is disposed.
+    /// </summary>
+    public static IDisposable ResumeOn(Control window)
+    {
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new LoopContext(window));
+        return new Restore(() => SynchronizationContext.SetSynchronizationContext(previous));
+    }
+
+    private sealed class LoopContext(Control window) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback callback, object? state) => window.BeginInvoke(callback, state);
+    }
+
+    private sealed class Restore(Action restore) : IDisposable
+    {
+        public void Dispose() => restore();
+    }
 }
