@@ -41,7 +41,8 @@ internal static class UiDriver
 
     public static Func<Form, bool> Answer(DialogResult result) => form =>
     {
-        if (form is not ExecutionHistoryForm and not AdminToolboxForm and not CommandPaletteForm and not AiHistoryForm)
+        // A message box is the toolkit's own form, not one of the program's dialogs.
+        if (form.GetType().Namespace != typeof(MainForm).Namespace)
         {
             form.BeginInvoke(new Action(() => form.DialogResult = result));
             return true;

@@ -61,7 +61,7 @@ public sealed class WindowTests : IDisposable
     public void The_palette_filters_actions_and_commands_together()
     {
         using var palette = new CommandPaletteForm(_form.PaletteEntries());
-        Assert.Equal(AdminCommandCatalog.All.Count + 9, palette.VisibleEntries.Count);
+        Assert.Equal(AdminCommandCatalog.All.Count + 10, palette.VisibleEntries.Count);
 
         palette.SearchBox.Text = "HISTORIAL";
         var kinds = palette.VisibleEntries.Select(entry => (entry.Kind, entry.ActionId)).ToList();
