@@ -542,7 +542,7 @@ internal static class AdminCommandCatalog
             "Rutas excesivamente largas", "Excessively long paths",
             "Detecta rutas que superan una longitud determinada.",
             "Finds paths exceeding a selected length.",
-            "Get-ChildItem -LiteralPath \"{{PATH|C:\\Datos}}\" -Recurse -Force -ErrorAction SilentlyContinue | Where-Object FullName.Length -GT {{LENGTH|240}} | Select-Object @{Name='Length';Expression={$_.FullName.Length}}, FullName | Sort-Object Length -Descending | Format-Table -AutoSize", "low"),
+            "Get-ChildItem -LiteralPath \"{{PATH|C:\\Datos}}\" -Recurse -Force -ErrorAction SilentlyContinue | Where-Object { $_.FullName.Length -GT {{LENGTH|240}} } | Select-Object @{Name='Length';Expression={$_.FullName.Length}}, FullName | Sort-Object Length -Descending | Format-Table -AutoSize", "low"),
         new(
             "ps-empty-folders-template", ShellKind.PowerShell, "Discos y archivos", "Disks and files",
             "Carpetas vacías", "Empty folders",
@@ -800,7 +800,7 @@ internal static class AdminCommandCatalog
             "Ruta hacia una IP", "Route to an IP",
             "Busca las rutas aplicables a una dirección de destino.",
             "Finds routes applicable to a destination address.",
-            "$destination=[ipaddress]'{{IP|8.8.8.8}}'; Get-NetRoute -AddressFamily IPv4 | Sort-Object PrefixLength -Descending,RouteMetric | Select-Object DestinationPrefix,NextHop,InterfaceAlias,RouteMetric,Protocol | Format-Table -AutoSize", "low"),
+            "$destination=[ipaddress]'{{IP|8.8.8.8}}'; $bits={ -join ($args[0].GetAddressBytes() | ForEach-Object { [Convert]::ToString($_,2).PadLeft(8,'0') }) }; $target=& $bits $destination; Get-NetRoute -AddressFamily IPv4 | Where-Object { $prefix,$length=$_.DestinationPrefix -split '/'; (& $bits ([ipaddress]$prefix)).Substring(0,[int]$length) -eq $target.Substring(0,[int]$length) } | Sort-Object @{Expression='PrefixLength';Descending=$true},RouteMetric | Select-Object DestinationPrefix,NextHop,InterfaceAlias,RouteMetric,Protocol | Format-Table -AutoSize", "low"),
         new(
             "ps-wifi-networks", ShellKind.PowerShell, "Red", "Network",
             "Redes Wi-Fi visibles", "Visible Wi-Fi networks",
@@ -1194,7 +1194,7 @@ internal static class AdminCommandCatalog
             "RDP and remote access", "Errores recientes de licencias RDS",
             "Recent RDS licensing errors", "Consulta errores y advertencias de los canales de licenciamiento RDS.",
             "Queries errors and warnings from RDS licensing event channels.",
-            "$logs='Microsoft-Windows-TerminalServices-Licensing/Operational','Microsoft-Windows-TerminalServices-RemoteConnectionManager/Operational'; foreach($log in $logs){ Get-WinEvent -FilterHashtable @{LogName=$log;StartTime=(Get-Date).AddDays(-{{DAYS|7}})} -ErrorAction SilentlyContinue | Where-Object LevelDisplayName -in 'Error','Warning' | Select-Object @{N='Log';E={$log}},TimeCreated,Id,LevelDisplayName,Message } | Format-List",
+            "$logs='Microsoft-Windows-TerminalServices-Licensing/Operational','Microsoft-Windows-TerminalServices-RemoteConnectionManager/Operational'; $result=foreach($log in $logs){ Get-WinEvent -FilterHashtable @{LogName=$log;StartTime=(Get-Date).AddDays(-{{DAYS|7}})} -ErrorAction SilentlyContinue | Where-Object LevelDisplayName -in 'Error','Warning' | Select-Object @{N='Log';E={$log}},TimeCreated,Id,LevelDisplayName,Message }; $result | Format-List",
             "low", true, false, "licencias rds eventos", "rds licensing events"),
         new(
             "ps-rds-user-sessions", ShellKind.PowerShell, "RDP y acceso remoto",
@@ -1490,7 +1490,7 @@ internal static class AdminCommandCatalog
             "Resumen de red del sistema", "System network summary",
             "Muestra adaptadores activos, direcciones, gateway, DNS, perfil y rutas predeterminadas.",
             "Shows active adapters, addresses, gateway, DNS, profile and default routes.",
-            "Get-NetIPConfiguration | Where-Object NetAdapter.Status -eq Up | Format-List InterfaceAlias,InterfaceDescription,IPv4Address,IPv6Address,IPv4DefaultGateway,DNSServer; Get-NetConnectionProfile | Format-Table -AutoSize; Get-NetRoute -DestinationPrefix '0.0.0.0/0' | Sort-Object RouteMetric | Format-Table -AutoSize",
+            "Get-NetIPConfiguration | Where-Object { $_.NetAdapter.Status -eq 'Up' } | Format-List InterfaceAlias,InterfaceDescription,IPv4Address,IPv6Address,IPv4DefaultGateway,DNSServer; Get-NetConnectionProfile | Format-Table -AutoSize; Get-NetRoute -DestinationPrefix '0.0.0.0/0' | Sort-Object RouteMetric | Format-Table -AutoSize",
             "low", false, false, "network ip dns gateway route", "network ip dns gateway route"),
         new(
             "ps-netdiag-interface-summary", ShellKind.PowerShell, "Diagnóstico de red",

@@ -277,10 +277,11 @@ internal sealed partial class TerminalWorkspaceTabs : UserControl
         }
 
         var shellLabel = context?.PreferredShell == ShellKind.PowerShell ? "PS" : "CMD";
+        using var shellFont = new Font("Cascadia Mono", 7.8f, FontStyle.Bold);
         TextRenderer.DrawText(
             graphics,
             shellLabel,
-            new Font("Cascadia Mono", 7.8f, FontStyle.Bold),
+            shellFont,
             badgeRect,
             accent,
             TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);

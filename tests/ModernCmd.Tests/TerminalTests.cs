@@ -34,6 +34,21 @@ public sealed class TerminalTests : IDisposable
         return context;
     }
 
+    /// <summary>
+    /// Runs a catalog command in a new PowerShell tab, its template filled with token/value pairs,
+    /// after functions that stand in for the Windows-only cmdlets it calls.
+    /// </summary>
+    private TerminalTabContext RunCatalog(string id, string windowsCmdlets, params string[] values)
+    {
+        var filled = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        for (int i = 0; i < values.Length; i += 2)
+        {
+            filled[values[i]] = values[i + 1];
+        }
+        var command = AdminCommandCatalog.All.Single(c => c.Id == id).Command;
+        return Run(_form.AddTerminalTab(ShellKind.PowerShell), windowsCmdlets + CommandTemplateResolver.Replace(command, filled));
+    }
+
     [Fact]
     public void A_cmd_command_runs_with_output_exit_code_and_saved_history()
     {
@@ -118,5 +133,24 @@ public sealed class TerminalTests : IDisposable
         Assert.Equal("cd   12", context.Input.Text);
         _form.HandleInputKey(page, new KeyEventArgs(Keys.Down));
         Assert.Equal(string.Empty, context.Input.Text);
+    }
+
+    [Fact]
+    public void Catalog_powershell_commands_filter_and_pipe_their_results()
+    {
+        File.WriteAllText(Path.Combine(_folder, "child", "long-name.log"), string.Empty);
+        var longPaths = RunCatalog("ps-long-paths-template", "", "PATH", _folder, "LENGTH", (_folder.Length + 18).ToString());
+        Assert.Contains("long-name.log", longPaths.Output.Text);
+
+        var events = RunCatalog("ps-rdp-licensing-events", "function Get-WinEvent { [CmdletBinding()] param($FilterHashtable) [pscustomobject]@{ LevelDisplayName = 'Error'; Message = $FilterHashtable.LogName.Split('-')[3].ToUpper() } }; ", "DAYS", "7");
+        Assert.Contains("LICENSING/OPERATIONAL", events.Output.Text);
+        Assert.Contains("REMOTECONNECTIONMANAGER/OPERATIONAL", events.Output.Text);
+
+        var network = RunCatalog("ps-system-network-summary", "function Get-NetIPConfiguration { 'Up', 'Down' | ForEach-Object { [pscustomobject]@{ InterfaceAlias = \"adapter-$_\"; NetAdapter = [pscustomobject]@{ Status = $_ } } } }; function Get-NetConnectionProfile {}; function Get-NetRoute {}; ");
+        Assert.Contains("adapter-Up", network.Output.Text);
+        Assert.DoesNotContain("adapter-Down", network.Output.Text);
+
+        var routes = RunCatalog("ps-route-destination", "function Get-NetRoute { [pscustomobject]@{ DestinationPrefix = '10.1.0.0/' + 16; PrefixLength = 16; RouteMetric = 1 } }; ", "IP", "10.1.2.3");
+        Assert.Contains("10.1.0.0/16", routes.Output.Text);
     }
 }
