@@ -207,7 +207,7 @@ internal sealed class ExecutionHistoryForm : Form
             return;
         }
 
-        // Both minimums are reset before SplitterDistance is set. SplitterContainer throws when
+        // Both minimums are reset before SplitterDistance is set. SplitContainer throws when
         // the distance breaks a current minimum, and the old minimums may not suit the new width.
         split.Panel1MinSize = 0;
         split.Panel2MinSize = 0;

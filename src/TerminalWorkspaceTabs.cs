@@ -541,7 +541,7 @@ internal sealed partial class TerminalWorkspaceTabs : UserControl
             {
                 // Always 92 px. Only the sign of Delta is used, so each wheel event moves one
                 // fixed step and wheel-up scrolls toward the first tab.
-                var delta = Math.Max(60, 92);
+                var delta = 92;
                 _scrollOffset = Math.Clamp(_scrollOffset - Math.Sign(e.Delta) * delta, 0, layout.MaxScroll);
                 Invalidate();
                 return;
