@@ -158,10 +158,10 @@ internal static class WindowsDataProtector {
     private static extern bool CryptProtectData(ref DataBlob pDataIn, string szDataDescr, IntPtr pOptionalEntropy, IntPtr pvReserved, IntPtr pPromptStruct, int dwFlags, out DataBlob pDataOut);
 
     [System.Runtime.InteropServices.DllImport("Crypt32.dll", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
-    private static extern bool CryptUnprotectData(ref DataBlob pDataIn, nint ppszDataDescr, nint pOptionalEntropy, nint pvReserved, nint pPromptStruct, int dwFlags, out DataBlob pDataOut);
+    private static extern bool CryptUnprotectData(ref DataBlob pDataIn, IntPtr ppszDataDescr, IntPtr pOptionalEntropy, IntPtr pvReserved, IntPtr pPromptStruct, int dwFlags, out DataBlob pDataOut);
 
     [System.Runtime.InteropServices.DllImport("Kernel32.dll", SetLastError = true)]
-    private static extern nint LocalFree(IntPtr hMem);
+    private static extern IntPtr LocalFree(IntPtr hMem);
 
     private static DataBlob CreateBlob(byte[] bytes) {
         var blob = new DataBlob { CbData = bytes.Length, PbData = Marshal.AllocHGlobal(bytes.Length) };
