@@ -102,7 +102,7 @@ internal sealed class AiHistoryForm : Form {
 
     private void LoadItems() {
         foreach (var item in _items)
-            _list.Items.Add($"{item.CreatedAt:g} · {L.Risk(item.Risk)} · {Trim(item.Request, 52)}");
+            _list.Items.Add($"{item.CreatedAt:g} · {L.Risk(item.Risk)} · {Truncate(item.Request, 52)}");
         // An empty history leaves nothing selected, so ShowSelected and UseSelected return early
         // and both panes stay blank.
         if (_list.Items.Count > 0)
@@ -147,7 +147,7 @@ internal sealed class AiHistoryForm : Form {
     /// Cuts to max characters and adds an ellipsis, e.g. a 60-char request with max 52 becomes 52
     /// chars plus "…".
     /// </summary>
-    private static string Trim(string value, int max) => value.Length <= max ? value : value[..max] + "…";
+    private static string Truncate(string value, int max) => value.Length <= max ? value : value[..max] + "…";
 
     private static Button CreateButton(string text, bool primary) {
         var button = new Button {
